@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+
+namespace BarcodeReader.Application.Ports;
+
+/// <summary>
+/// Platform-neutral camera-enumeration contract, consumed by feature services
+/// and never by native APIs directly. The platform adapter enumerates the
+/// host's camera capture devices into the project's own
+/// <see cref="CameraDeviceInfo"/> DTO (FR-WINDOWS-001).
+/// </summary>
+public interface ICameraDeviceProvider
+{
+    /// <summary>Enumerate every camera capture device currently available on the host (FR-WINDOWS-001).</summary>
+    IReadOnlyList<CameraDeviceInfo> GetAvailableCameras();
+}

@@ -1,0 +1,23 @@
+using System.Threading;
+using System.Threading.Tasks;
+using BarcodeReader.Core;
+
+namespace BarcodeReader.Application.Services;
+
+/// <summary>
+/// Durable local device identity for bridge/pairing/sync features
+/// (FR-WINDOWS-015, FR-MULTIDEVICE-014). Identity is generated/loaded
+/// independently of history, so pairing works even when no scan has ever been
+/// saved locally.
+/// </summary>
+public interface IDeviceIdentityService
+{
+    /// <summary>
+    /// Returns the existing identity, or generates and persists a new one on
+    /// first launch.
+    /// </summary>
+    Task<DeviceIdentity> GetOrCreateAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>Updates the persisted device display name (FR-MULTIDEVICE-009).</summary>
+    Task SetDeviceNameAsync(string name, CancellationToken cancellationToken = default);
+}

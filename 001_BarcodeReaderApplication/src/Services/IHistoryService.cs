@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using BarcodeReader.Core;
+
+namespace BarcodeReader.Application.Services;
+
+/// <summary>Sort order of a history query (FR-HISTORY-007).</summary>
+public enum HistorySortOrder
+{
+    /// <summary>
+    /// The default SortOrder of a HistoryQuery.
+    /// </summary>
+    NewestFirst,
+    OldestFirst
+}
+
+/// <summary>
+/// Filter/sort/search/paginate query for <see cref="IHistoryService.QueryAsync"/>
+/// (FR-HISTORY-008). <see cref="HasAutomation"/> is a nullable tri-state
+/// (<c>null</c> = don't filter, <c>true</c> = only rows with a declared
+/// automation target, <c>false</c> = only rows without one).
+/// </summary>
+public sealed record HistoryQuery(
+    string SearchQuery= null,
+    ScanStatus? Status= null,
+    BarcodeFormat? Format= null,
+    DateTime? DateFromUtc= null,
+    DateTime? DateToUtc= null,
+    bool? HasAutomation = null,
+    bool FavoritesOnly = false,
+    HistorySortOrder SortOrder = HistorySortOrder.NewestFirst,
+    int Offset = 0,
+    int Limit = 100,
+    bool IncludeProcessed = true,
+    string ValueKind= null,
+    string Provider= null,
+    string Tag= null,
+    string ExcludeContains= null,
+    SourceType? SourceType= null,
+    DeviceSourceCategory? DeviceSource= null);
+
+/// <summary>
+/// File format written by IHistoryService.ExportAsync.
+/// </summary>
+public enum HistoryExportFormat
+{
+    Csv,
+    Json
+}
+
+/// <summary>
+/// Persistence/query/management contract for scan history
+/// (FR-HISTORY-001..009).
+/// </summary>
+public interface IHistoryService
+{
+    /// <summary>
+    /// HistoryQuery defaults to Offset 0, Limit 100, newest first, processed rows included; for
+    /// example, the third page of 100 rows is Offset 200, Limit 100.
+    /// </summary>
+    Task<IReadOnlyList<ScanResult>> QueryAsync(
+        HistoryQuery query,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>Returns <c>null</c> when not found (or tombstoned).</summary>
+    Task<ScanResult?> GetByIdAsync(Guid scanId, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Returns the stored ScanResult; use the returned instance rather than the argument
+    /// afterwards.
+    /// </summary>
+    Task<ScanResult> AddAsync(ScanResult scan, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Unlike IScanRepository.DeleteAsync, the caller passes no deletion timestamp.
+    /// </summary>
+    Task DeleteAsync(Guid scanId, CancellationToken cancellationToken = default);
+
+    /// <summary>Tombstones every scan (FR-DEVICE-007, FR-HISTORY-012).</summary>
+    Task DeleteAllAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Unlike IScanRepository.SetFavoriteAsync, the caller passes no change timestamp.
+    /// </summary>
+    Task SetFavoriteAsync(
+        Guid scanId,
+        bool isFavorite,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Exports the filtered/sorted set (FR-HISTORY-009) to
+    /// <paramref name="filePath"/>; returns that same path on success.
+    /// </summary>
+    Task<string> ExportAsync(
+        HistoryExportFormat format,
+        string filePath,
+        HistoryQuery? query = null,
+        CancellationToken cancellationToken = default);
+}

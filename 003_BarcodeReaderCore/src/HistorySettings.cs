@@ -1,0 +1,9 @@
+namespace BarcodeReader.Core;
+
+public sealed record HistorySettings
+{
+    /// <summary>
+    /// Null means no retention limit is set.
+    /// </summary>
+    public int? RetentionDays { get; init; }
+}

@@ -1,0 +1,14 @@
+using System.Windows;
+using System.Windows.Controls;
+using BarcodeReader.UI.ViewModels;
+
+namespace BarcodeReader.UI.Views;
+
+public partial class FavoritesView : UserControl
+{
+    public FavoritesView()
+    {
+        // Loads the XAML markup; the view's named elements are null until this runs.
+        InitializeComponent();
+    }
+}

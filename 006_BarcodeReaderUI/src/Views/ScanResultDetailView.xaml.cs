@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace BarcodeReader.UI.Views;
+
+public partial class ScanResultDetailView : UserControl
+{
+    public ScanResultDetailView()
+    {
+        // Loads the XAML markup; the view's named elements are null until this runs.
+        InitializeComponent();
+    }
+}
