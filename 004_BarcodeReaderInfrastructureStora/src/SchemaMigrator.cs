@@ -77,6 +77,13 @@ CREATE TABLE IF NOT EXISTS ApplicationSettings (
     ValueJson TEXT NOT NULL,
     UpdatedAtUtc TEXT NOT NULL
 );
+""",
+        // V2
+        """
+CREATE TABLE IF NOT EXISTS Secrets (
+    Key TEXT PRIMARY KEY,
+    Value TEXT NOT NULL
+);
 """
     ];
 

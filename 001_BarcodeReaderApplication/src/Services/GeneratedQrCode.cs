@@ -1,5 +1,3 @@
-using BarcodeReader.Core.Qr;
-
 namespace BarcodeReader.Application.Services;
 
 /// <summary>

@@ -28,11 +28,6 @@ public enum BridgeSendStatus
 }
 
 /// <summary>
-/// Detail is optional text that goes with Status and defaults to null.
-/// </summary>
-public sealed record BridgeOperationResult(BridgeSendStatus Status, string? Detail = null);
-
-/// <summary>
 /// Coordination contract for local-network pairing, device-to-device
 /// communication, and shared scan-data delivery (FR-MULTIDEVICE-001), over
 /// LAN and Bluetooth transports (FR-MULTIDEVICE-027).
@@ -59,7 +54,7 @@ public interface IBridgeService
     Task<IReadOnlyList<DiscoveredDeviceInfo>> DiscoverAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Gated behind a TrustRecord set up by IPairingService (FR-MULTIDEVICE-013/019); Status
+    /// Gated behind a TrustRecord set up by IPairingService (FR-MULTIDEVICE-013/019); the result
     /// reports the outcome.
     /// </summary>
     Task<BridgeOperationResult> ConnectAsync(

@@ -17,31 +17,6 @@ public enum HistorySortOrder
 }
 
 /// <summary>
-/// Filter/sort/search/paginate query for <see cref="IHistoryService.QueryAsync"/>
-/// (FR-HISTORY-008). <see cref="HasAutomation"/> is a nullable tri-state
-/// (<c>null</c> = don't filter, <c>true</c> = only rows with a declared
-/// automation target, <c>false</c> = only rows without one).
-/// </summary>
-public sealed record HistoryQuery(
-    string SearchQuery= null,
-    ScanStatus? Status= null,
-    BarcodeFormat? Format= null,
-    DateTime? DateFromUtc= null,
-    DateTime? DateToUtc= null,
-    bool? HasAutomation = null,
-    bool FavoritesOnly = false,
-    HistorySortOrder SortOrder = HistorySortOrder.NewestFirst,
-    int Offset = 0,
-    int Limit = 100,
-    bool IncludeProcessed = true,
-    string ValueKind= null,
-    string Provider= null,
-    string Tag= null,
-    string ExcludeContains= null,
-    SourceType? SourceType= null,
-    DeviceSourceCategory? DeviceSource= null);
-
-/// <summary>
 /// File format written by IHistoryService.ExportAsync.
 /// </summary>
 public enum HistoryExportFormat
@@ -57,8 +32,8 @@ public enum HistoryExportFormat
 public interface IHistoryService
 {
     /// <summary>
-    /// HistoryQuery defaults to Offset 0, Limit 100, newest first, processed rows included; for
-    /// example, the third page of 100 rows is Offset 200, Limit 100.
+    /// HistoryQuery defaults to newest first with no paging (Skip and Take unset); for example, the
+    /// third page of 100 rows is Skip 200, Take 100.
     /// </summary>
     Task<IReadOnlyList<ScanResult>> QueryAsync(
         HistoryQuery query,

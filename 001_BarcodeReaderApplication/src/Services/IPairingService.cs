@@ -11,18 +11,13 @@ namespace BarcodeReader.Application.Services;
 public enum PairingOutcome
 {
     /// <summary>
-    /// The peer accepted, and PairingAttempt carries the new TrustRecord.
+    /// The peer accepted, and the PairingResult carries the new TrustRecord.
     /// </summary>
     Accepted,
     Rejected,
     TimedOut,
     Failed
 }
-
-/// <summary>
-/// TrustRecord is filled in on Accepted; both it and FailureReason default to null.
-/// </summary>
-public sealed record PairingAttempt(PairingOutcome Outcome, TrustRecord? TrustRecord= null, string? FailureReason = null);
 
 /// <summary>
 /// Device-pairing workflow (FR-MULTIDEVICE-009..013) — distinct from

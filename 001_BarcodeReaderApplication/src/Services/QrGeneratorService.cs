@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using BarcodeReader.Core.Contracts;
-using BarcodeReader.Core.Models;
 using QRCoder;
 
 namespace BarcodeReader.Application.Services;

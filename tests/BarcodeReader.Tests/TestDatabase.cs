@@ -1,0 +1,32 @@
+using BarcodeReader.Infrastructure.Storage;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace BarcodeReader.Tests;
+
+/// <summary>
+/// A temporary database file with the services composed over it; the caller adds the parts it
+/// needs, then BuildAsync migrates the schema.
+/// </summary>
+public sealed class TestDatabase : IDisposable
+{
+    public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"barcodereader-{Guid.NewGuid():N}.db");
+
+    public ServiceCollection Services { get; } = new();
+
+    public TestDatabase() => Services.AddStorage(Path);
+
+    public async Task<ServiceProvider> BuildAsync()
+    {
+        var provider = Services.BuildServiceProvider();
+        await provider.GetRequiredService<SchemaMigrator>().MigrateAsync();
+        return provider;
+    }
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        foreach (var suffix in new[] { "", "-wal", "-shm" })
+            File.Delete(Path + suffix);
+    }
+}
