@@ -120,7 +120,7 @@ ON CONFLICT(ScanId) DO UPDATE SET DeletedAtUtc = excluded.DeletedAtUtc
         using var transaction = connection.BeginTransaction();
         await connection.ExecuteAsync("""
 INSERT INTO SyncTombstones (ScanId, DeletedAtUtc, CreatedAtUtc)
-SELECT ScanId, @Now, @Now FROM Scans
+SELECT ScanId, @Now, @Now FROM Scans WHERE true
 ON CONFLICT(ScanId) DO UPDATE SET DeletedAtUtc = excluded.DeletedAtUtc
 """, new { Now = now }, transaction);
         await connection.ExecuteAsync("DELETE FROM Scans", transaction: transaction);

@@ -1,4 +1,7 @@
+using BarcodeReader.Application;
+using BarcodeReader.Application.Ports;
 using BarcodeReader.Infrastructure.Storage;
+using BarcodeReader.Scanner;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -14,7 +17,24 @@ public sealed class TestDatabase : IDisposable
 
     public ServiceCollection Services { get; } = new();
 
+    public FakeCamera Camera { get; } = new();
+
+    public FakeKeyboard Keyboard { get; } = new();
+
     public TestDatabase() => Services.AddStorage(Path);
+
+    /// <summary>
+    /// Adds the Application and Scanner parts as the program does, with the camera and the keyboard
+    /// replaced by doubles.
+    /// </summary>
+    public TestDatabase WithApplication()
+    {
+        Services.AddApplication().AddScanner();
+        Services.AddSingleton<ICameraCaptureService>(Camera);
+        Services.AddSingleton<ICameraDeviceProvider>(Camera);
+        Services.AddSingleton<IKeyboardInjector>(Keyboard);
+        return this;
+    }
 
     public async Task<ServiceProvider> BuildAsync()
     {
