@@ -20,14 +20,15 @@ public sealed class BridgeService : IBridgeService
     private readonly ScanShareHandler _scanShareHandler;
     private readonly SyncOrchestrator _syncOrchestrator;
     private readonly IPairingRepository _pairingRepository;
+    private readonly ISettingsService _settingsService;
 
-    private ConnectionState _state = ConnectionState.Idle;
+    private ConnectionState _state = ConnectionState.Disconnected;
     private IReadOnlyList<TrustRecord> _trustedDevices = Array.Empty<TrustRecord>();
 
     public BridgeService(BridgeTransportRouter transport, ILanTransport lanTransport,
         IBluetoothTransport bluetoothTransport, IPairingService pairingService,
         ScanShareHandler scanShareHandler, SyncOrchestrator syncOrchestrator,
-        IPairingRepository pairingRepository)
+        IPairingRepository pairingRepository, ISettingsService settingsService)
     {
         _transport = transport;
         _lanTransport = lanTransport;
@@ -36,11 +37,12 @@ public sealed class BridgeService : IBridgeService
         _scanShareHandler = scanShareHandler;
         _syncOrchestrator = syncOrchestrator;
         _pairingRepository = pairingRepository;
+        _settingsService = settingsService;
 
         _scanShareHandler.ScanReceivedFromPeer += (_, scan) => ScanReceived?.Invoke(this, scan);
-        // Any peer dropping resets the whole service to Idle, even if other peers are still
+        // Any peer dropping resets the whole service to Disconnected, even if other peers are still
         // connected through the router.
-        _transport.PeerDisconnected += (_, _) => SetState(ConnectionState.Idle);
+        _transport.PeerDisconnected += (_, _) => SetState(ConnectionState.Disconnected);
     }
 
     public ConnectionState State => _state;
@@ -65,15 +67,27 @@ public sealed class BridgeService : IBridgeService
             // transport that reports devices later adds nothing to the returned list.
             await _transport.StartDiscoveryAsync(cancellationToken);
             await RefreshTrustedDevicesAsync(cancellationToken);
-            return found;
         }
         finally
         {
             _transport.DeviceDiscovered -= collect;
             // Runs on success, failure and cancellation alike, so the service never stays stuck in
             // Discovering.
-            SetState(ConnectionState.Idle);
+            SetState(ConnectionState.Disconnected);
         }
+
+        // With AutoConnect, each discovered device connects; ConnectAsync lets only trusted ones
+        // through. With AutoSync too, each connected device is synced.
+        var settings = await _settingsService.GetBridgeSettingsAsync(cancellationToken);
+        if (settings.AutoConnect)
+        {
+            foreach (var device in found)
+            {
+                if ((await ConnectAsync(device, cancellationToken)).Success && settings.AutoSync)
+                    await RequestSyncAsync(device.DeviceId, cancellationToken);
+            }
+        }
+        return found;
     }
 
     public async Task<BridgeOperationResult> ConnectAsync(DiscoveredDeviceInfo device, CancellationToken cancellationToken = default)
@@ -102,7 +116,7 @@ public sealed class BridgeService : IBridgeService
     public async Task DisconnectAsync(Guid deviceId, CancellationToken cancellationToken = default)
     {
         await _transport.DisconnectAsync(deviceId, cancellationToken);
-        SetState(ConnectionState.Idle);
+        SetState(ConnectionState.Disconnected);
     }
 
     public Task<BridgeOperationResult> ShareScanAsync(ScanResult scan, Guid targetDeviceId, CancellationToken cancellationToken = default) =>
@@ -110,7 +124,7 @@ public sealed class BridgeService : IBridgeService
 
     public async Task<BridgeOperationResult> RequestSyncAsync(Guid targetDeviceId, CancellationToken cancellationToken = default)
     {
-        SetState(ConnectionState.Syncing);
+        SetState(ConnectionState.Synchronizing);
         try
         {
             return await _syncOrchestrator.RequestSyncAsync(targetDeviceId, cancellationToken);

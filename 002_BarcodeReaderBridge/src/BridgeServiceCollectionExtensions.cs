@@ -4,6 +4,7 @@ using BarcodeReader.Bridge.Sync;
 using BarcodeReader.Bridge.Transport;
 using BarcodeReader.Bridge.Transport.Lan;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace BarcodeReader.Bridge;
 
@@ -15,6 +16,8 @@ public static class BridgeServiceCollectionExtensions
     /// </summary>
     public static IServiceCollection AddBridge(this IServiceCollection services)
     {
+        // Default LAN ports and broadcast discovery, unless the caller registered its own options.
+        services.TryAddSingleton(new LanOptions());
         services.AddSingleton<LanDiscoveryService>();
         services.AddSingleton<LanTransport>();
         // Forwards the interface to the concrete singleton so both resolve to the same instance

@@ -51,8 +51,9 @@ public sealed class PairingService : IPairingService, IDisposable
         {
             return new PairingAttempt(Task.FromResult(new PairingResult(
                 PairingOutcome.Failed,
+                string.Empty,
                 TrustRecord: null,
-                ErrorMessage: ex.Message)));
+                Reason: ex.Message)));
         }
 
         var identity = await _deviceIdentityService.GetOrCreateAsync(cancellationToken);
@@ -70,8 +71,9 @@ public sealed class PairingService : IPairingService, IDisposable
                 keyExchange.Dispose();
                 completion.TrySetResult(new PairingResult(
                     PairingOutcome.TimedOut,
+                    string.Empty,
                     TrustRecord: null,
-                    ErrorMessage: "Pairing request timed out after 2 minutes."));
+                    Reason: "Pairing request timed out after 2 minutes."));
             }
         });
 
@@ -105,8 +107,9 @@ public sealed class PairingService : IPairingService, IDisposable
                 keyExchange.Dispose();
                 completion.TrySetResult(new PairingResult(
                     PairingOutcome.Failed,
+                    string.Empty,
                     TrustRecord: null,
-                    ErrorMessage: ex.Message));
+                    Reason: ex.Message));
             }
         }
 
@@ -184,7 +187,7 @@ public sealed class PairingService : IPairingService, IDisposable
             payload.DeviceName,
             payload.Platform,
             derived.PairingCode,
-            Accept: async ct =>
+            accept: async ct =>
             {
                 var accept = new BridgeMessage
                 {
@@ -215,7 +218,7 @@ public sealed class PairingService : IPairingService, IDisposable
 
                 keyExchange.Dispose();
             },
-            Reject: async ct =>
+            reject: async ct =>
             {
                 var reject = new BridgeMessage
                 {
@@ -226,7 +229,7 @@ public sealed class PairingService : IPairingService, IDisposable
                     SenderDeviceId = identity.DeviceId,
                     ReceiverDeviceId = message.SenderDeviceId,
                     TimestampUtc = DateTime.UtcNow,
-                    Payload = BridgeMessageSerializer.SerializePayload(new PairRejectPayload())
+                    Payload = BridgeMessageSerializer.SerializePayload(new PairRejectPayload("The pairing request was declined."))
                 };
 
                 try
@@ -263,8 +266,9 @@ public sealed class PairingService : IPairingService, IDisposable
             pending.KeyExchange.Dispose();
             pending.Completion.TrySetResult(new PairingResult(
                 PairingOutcome.Failed,
+                string.Empty,
                 TrustRecord: null,
-                ErrorMessage: ex.Message));
+                Reason: ex.Message));
             return;
         }
 
@@ -298,8 +302,9 @@ public sealed class PairingService : IPairingService, IDisposable
 
         pending.Completion.TrySetResult(new PairingResult(
             PairingOutcome.Rejected,
+            string.Empty,
             TrustRecord: null,
-            ErrorMessage: "The other device declined the pairing request."));
+            Reason: "The other device declined the pairing request."));
     }
 
     private async Task HandleDeviceUnpairAsync(BridgeMessage message)
@@ -341,7 +346,7 @@ public sealed class PairingService : IPairingService, IDisposable
             Platform = peerPlatform,
             PairedAtUtc = DateTime.UtcNow,
             TrustKeyId = trustKeyId,
-            Status = TrustStatus.Paired
+            Status = TrustStatus.Trusted
         };
 
         await _pairingRepository.UpsertAsync(record, cancellationToken);

@@ -2,13 +2,9 @@ using System.Text.Json.Serialization;
 
 namespace BarcodeReader.Bridge.Protocol;
 
-/// <summary>
-/// Both members are declared non-nullable, so a sender must still supply a tombstone alongside each
-/// scan result.
-/// </summary>
 public sealed record SyncItemPayload (
-    BridgeScanResultPayload ScanResult,
-    TombstonePayload Tombstone
+    BridgeScanResultPayload? ScanResult,
+    TombstonePayload? Tombstone
 );
 
 public sealed record SyncCompletePayload (

@@ -1,4 +1,3 @@
-using BarcodeReader.Bridge.Models;
 using System;
 using System.Text.Json;
 
@@ -23,6 +22,8 @@ public sealed record PairAcceptPayload(
     string PublicKey);
 
 public sealed record PairRejectPayload(string Reason);
+
+public sealed record DeviceUnpairPayload;
 
 /// <summary>
 /// The Metadata property is a JsonElement, so its shape is not checked against any type here; it

@@ -60,8 +60,9 @@ public sealed class ScanShareHandler : IDisposable
 
     /// <summary>
     /// Sends a scan to a peer, retrying on timeout. The operation is marked
-    /// sent once the message is on the wire and completed once the peer
-    /// acknowledges; on final timeout it is marked failed.
+    /// sent once the message is on the wire and delivered once the peer
+    /// acknowledges; on final timeout, or when the send itself fails, it is
+    /// marked failed and a failed result is returned.
     /// </summary>
     public async Task<BridgeOperationResult> ShareScanAsync(ScanResult scan, Guid targetDeviceId, CancellationToken cancellationToken = default)
     {
@@ -70,7 +71,7 @@ public sealed class ScanShareHandler : IDisposable
         {
             ScanId = scan.ScanId,
             TargetDeviceId = targetDeviceId,
-            OperationType = SyncOperationType.Add,
+            OperationType = SyncOperationType.Share,
             PayloadJson = "{}",
             Status = SyncQueueStatus.Pending,
             CreatedAtUtc = DateTime.UtcNow,
@@ -112,12 +113,19 @@ public sealed class ScanShareHandler : IDisposable
                 // Any ack that deserializes completes the wait; its status string is not checked
                 // here.
                 await completion.Task.WaitAsync(linked.Token);
-                await _syncQueueRepository.UpdateStatusAsync(queueId, SyncQueueStatus.Completed, cancellationToken);
+                await _syncQueueRepository.UpdateStatusAsync(queueId, SyncQueueStatus.Delivered, cancellationToken);
                 return BridgeOperationResult.Ok();
             }
             catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
             {
                 // Ack timeout — fall through to retry after a backoff.
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                // The send itself failed, such as for a peer with no connection: no retry can
+                // reach it, so the item is marked failed with the reason.
+                await _syncQueueRepository.UpdateStatusAsync(queueId, SyncQueueStatus.Failed, cancellationToken);
+                return BridgeOperationResult.Fail(ex.Message);
             }
             finally
             {
