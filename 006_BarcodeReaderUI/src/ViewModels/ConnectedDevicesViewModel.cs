@@ -120,13 +120,13 @@ public sealed partial class ConnectedDevicesViewModel : ObservableObject, System
             // message when that is null.
             this.PairingStatusMessage = result.Outcome switch
             {
-                PairingOutcome.Succeeded => $"Paired! Confirm the code {result.PairingCode} matches the other device.",
-                PairingOutcome.Declined => "The other device declined the pairing request.",
+                PairingOutcome.Accepted => $"Paired! Confirm the code {result.PairingCode} matches the other device.",
+                PairingOutcome.Rejected => "The other device declined the pairing request.",
                 PairingOutcome.TimedOut => "Pairing timed out — try again.",
                 _ => result.Reason ?? "Pairing failed."
             };
 
-            if (result.Outcome == PairingOutcome.Succeeded)
+            if (result.Outcome == PairingOutcome.Accepted)
             {
                 await RefreshTrustedDevicesAsync();
             }

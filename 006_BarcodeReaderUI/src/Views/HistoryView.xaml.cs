@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using BarcodeReader.Core.Models;
 using BarcodeReader.UI.ViewModels;
 
 namespace BarcodeReader.UI.Views;
