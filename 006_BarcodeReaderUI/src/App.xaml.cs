@@ -1,10 +1,12 @@
 using System.IO;
 using System.Windows;
 using BarcodeReader.Application;
+using BarcodeReader.Application.Ports;
 using BarcodeReader.Application.Services;
 using BarcodeReader.Bridge;
 using BarcodeReader.Infrastructure.Storage;
 using BarcodeReader.Scanner;
+using BarcodeReader.UI.Input;
 using BarcodeReader.UI.Theming;
 using BarcodeReader.UI.Views;
 using Microsoft.Extensions.DependencyInjection;
@@ -37,6 +39,7 @@ public partial class App : System.Windows.Application
                 .AddScanner()
                 .AddBridge()
                 .AddUi();
+            services.AddSingleton<IKeyboardInjector, Win32KeyboardInjector>();
             _serviceProvider = services.BuildServiceProvider();
 
             await _serviceProvider.GetRequiredService<SchemaMigrator>().MigrateAsync();
