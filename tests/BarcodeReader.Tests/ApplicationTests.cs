@@ -132,6 +132,7 @@ public sealed class ApplicationTests : IDisposable
         Assert.Equal(2, (await history.QueryAsync(new HistoryQuery())).Count);
         await history.DeleteAllAsync();
         Assert.Empty(await history.QueryAsync(new HistoryQuery()));
+        Assert.Equal(3, (await provider.GetRequiredService<IScanRepository>().GetTombstonesSinceAsync(null)).Count);
     }
 
     public static TheoryData<QrContentRequest, string, string> QrKinds => new()

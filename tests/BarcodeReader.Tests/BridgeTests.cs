@@ -29,12 +29,12 @@ public sealed class Peer : IAsyncDisposable
     public static async Task<Peer> StartAsync(int discoveryPort)
     {
         var peer = new Peer();
-        peer._database.Services.AddBridge();
         peer._database.Services.AddSingleton(new LanOptions
         {
             TcpPort = FreePort(ProtocolType.Tcp), DiscoveryPort = discoveryPort, DiscoveryAddress = "127.0.0.1",
             DiscoveryWindow = TimeSpan.FromMilliseconds(500),
         });
+        peer._database.Services.AddBridge();
         peer.Provider = await peer._database.BuildAsync();
         peer.Id = (await peer.Provider.GetRequiredService<IDeviceIdentityService>().GetOrCreateAsync()).DeviceId;
         return peer;
@@ -206,6 +206,31 @@ public sealed class BridgeTests : IAsyncLifetime
         Assert.False(result.Success);
         Assert.Contains(BridgeErrorCode.TransportUnavailable, result.Reason);
         Assert.Equal(SyncQueueStatus.Failed, Assert.Single(await _a.Provider.GetRequiredService<ISyncQueueRepository>().GetPendingAsync()).Status);
+    }
+
+    [Fact]
+    public async Task Lan_server_drops_lines_that_are_no_message_and_frames_it_cannot_open()
+    {
+        var target = Assert.Single(await _a.Bridge.DiscoverAsync());
+        var received = new List<BridgeMessage>();
+        _b.Provider.GetRequiredService<BridgeTransportRouter>().MessageReceived += (_, m) => { lock (received) received.Add(m); };
+        BridgeMessage Ping(Guid sender) => new()
+        {
+            MessageId = Guid.NewGuid(), ProtocolVersion = "1.0", MessageType = BridgeMessageType.Ping,
+            SenderDeviceId = sender, ReceiverDeviceId = _b.Id, TimestampUtc = DateTime.UtcNow, Payload = BridgeMessageSerializer.SerializePayload(new { }),
+        };
+        var stranger = Guid.NewGuid();
+
+        using var client = new TcpClient();
+        await client.ConnectAsync(target.Address!, target.Port);
+        using var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\n" };
+        await writer.WriteLineAsync("not json");
+        await writer.WriteLineAsync(EnvelopeCipher.SerializeFrame(EnvelopeCipher.Encrypt(Ping(stranger), new byte[32], stranger)));
+        await writer.WriteLineAsync(BridgeMessageSerializer.Serialize(Ping(_a.Id)));
+
+        await Eventually(() => Task.FromResult(received.Count > 0));
+        await Task.Delay(200);
+        Assert.Equal(_a.Id, Assert.Single(received).SenderDeviceId);
     }
 
     [Fact]
