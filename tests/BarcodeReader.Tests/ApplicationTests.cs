@@ -41,15 +41,6 @@ public sealed class ApplicationTests : IDisposable
         return new CapturedFrame(pixels, mat.Width, mat.Height, (int)mat.Step(), CapturedFramePixelFormat.Bgr24);
     }
 
-    private static async Task Eventually(Func<bool> condition)
-    {
-        for (var waited = 0; !condition(); waited += 50)
-        {
-            Assert.True(waited < 10_000, "The condition did not come true in time.");
-            await Task.Delay(50);
-        }
-    }
-
     [Fact]
     public async Task Scan_from_file_decodes_classifies_and_saves()
     {
@@ -85,7 +76,7 @@ public sealed class ApplicationTests : IDisposable
         await scanner.StartAsync();
 
         _database.Camera.Raise(first);
-        await Eventually(() => decoded.Count == 1);
+        await TestDatabase.Eventually(() => Task.FromResult(decoded.Count == 1));
         Assert.Equal("first", Assert.Single(await history.QueryAsync(new HistoryQuery())).RawValue);
 
         scanner.Pause();
@@ -99,7 +90,7 @@ public sealed class ApplicationTests : IDisposable
         Assert.Single(decoded);
 
         _database.Camera.Raise(second);
-        await Eventually(() => decoded.Count == 2);
+        await TestDatabase.Eventually(() => Task.FromResult(decoded.Count == 2));
         Assert.Equal("second", decoded[1].RawValue);
         await scanner.StopAsync();
     }
@@ -239,7 +230,7 @@ public sealed class ApplicationTests : IDisposable
         var scanner = provider.GetRequiredService<IScannerService>();
         await scanner.StartAsync();
         _database.Camera.Raise(FrameOf(provider.GetRequiredService<IQrGeneratorService>().Generate(new TextQrRequest("typed")).PngBytes));
-        await Eventually(() => _database.Keyboard.Typed.Count == 2);
+        await TestDatabase.Eventually(() => Task.FromResult(_database.Keyboard.Typed.Count == 2));
         Assert.Equal(("notepad", null, "typed", AutoTypeTrailingKey.Enter), _database.Keyboard.Typed[1]);
         Assert.Equal(3, attempts.Count);
         await scanner.StopAsync();

@@ -79,15 +79,6 @@ public sealed class BridgeTests : IAsyncLifetime
         await _b.DisposeAsync();
     }
 
-    private static async Task Eventually(Func<Task<bool>> condition)
-    {
-        for (var waited = 0; !await condition(); waited += 50)
-        {
-            Assert.True(waited < 10_000, "The condition did not come true in time.");
-            await Task.Delay(50);
-        }
-    }
-
     /// <summary>A discovers B and asks to pair; B answers with accept or reject.</summary>
     private async Task<(PairingResult Result, IncomingPairingRequest Request)> PairAsync(bool accept)
     {
@@ -155,7 +146,7 @@ public sealed class BridgeTests : IAsyncLifetime
 
         Assert.True((await _a.Bridge.ShareScanAsync(scan, _b.Id)).Success);
 
-        await Eventually(async () => (await _b.History.GetByIdAsync(scan.ScanId))?.IsFavorite == true);
+        await TestDatabase.Eventually(async () => (await _b.History.GetByIdAsync(scan.ScanId))?.IsFavorite == true);
     }
 
     [Fact]
@@ -168,13 +159,13 @@ public sealed class BridgeTests : IAsyncLifetime
         var scans = _a.Provider.GetRequiredService<IScanRepository>();
 
         Assert.True((await _a.Bridge.RequestSyncAsync(_b.Id)).Success);
-        await Eventually(async () => await scans.GetByIdAsync(kept.ScanId) is not null && await scans.GetTombstoneAsync(deleted.ScanId) is not null);
+        await TestDatabase.Eventually(async () => await scans.GetByIdAsync(kept.ScanId) is not null && await scans.GetTombstoneAsync(deleted.ScanId) is not null);
 
         var synced = (await scans.GetByIdAsync(kept.ScanId))!;
         await scans.UpsertAsync(synced with { DisplayValue = "edited on A" });
         var later = await _b.StoreAsync("later");
         Assert.True((await _a.Bridge.RequestSyncAsync(_b.Id)).Success);
-        await Eventually(async () => await scans.GetByIdAsync(later.ScanId) is not null);
+        await TestDatabase.Eventually(async () => await scans.GetByIdAsync(later.ScanId) is not null);
         await Task.Delay(300);
         Assert.Equal("edited on A", (await scans.GetByIdAsync(kept.ScanId))?.DisplayValue);
     }
@@ -190,7 +181,7 @@ public sealed class BridgeTests : IAsyncLifetime
         await _a.Bridge.DiscoverAsync();
 
         Assert.Equal(ConnectionState.Connected, _a.Bridge.State);
-        await Eventually(async () => await _a.History.GetByIdAsync(scan.ScanId) is not null);
+        await TestDatabase.Eventually(async () => await _a.History.GetByIdAsync(scan.ScanId) is not null);
     }
 
     [Fact]
@@ -201,7 +192,7 @@ public sealed class BridgeTests : IAsyncLifetime
         await _a.Bridge.UnpairAsync(_b.Id);
 
         Assert.Null(await _a.Provider.GetRequiredService<IPairingRepository>().GetByDeviceIdAsync(_b.Id));
-        await Eventually(async () => await _b.Provider.GetRequiredService<IPairingRepository>().GetByDeviceIdAsync(_a.Id) is null);
+        await TestDatabase.Eventually(async () => await _b.Provider.GetRequiredService<IPairingRepository>().GetByDeviceIdAsync(_a.Id) is null);
         var result = await _a.Bridge.ShareScanAsync(await _a.StoreAsync("after unpair"), _b.Id);
         Assert.False(result.Success);
         Assert.Contains(BridgeErrorCode.TransportUnavailable, result.Reason);
@@ -228,7 +219,7 @@ public sealed class BridgeTests : IAsyncLifetime
         await writer.WriteLineAsync(EnvelopeCipher.SerializeFrame(EnvelopeCipher.Encrypt(Ping(stranger), new byte[32], stranger)));
         await writer.WriteLineAsync(BridgeMessageSerializer.Serialize(Ping(_a.Id)));
 
-        await Eventually(() => Task.FromResult(received.Count > 0));
+        await TestDatabase.Eventually(() => Task.FromResult(received.Count > 0));
         await Task.Delay(200);
         Assert.Equal(_a.Id, Assert.Single(received).SenderDeviceId);
     }

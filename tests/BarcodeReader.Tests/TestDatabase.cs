@@ -43,6 +43,16 @@ public sealed class TestDatabase : IDisposable
         return provider;
     }
 
+    /// <summary>Waits, up to ten seconds, for what another thread or peer does.</summary>
+    public static async Task Eventually(Func<Task<bool>> condition)
+    {
+        for (var waited = 0; !await condition(); waited += 50)
+        {
+            Assert.True(waited < 10_000, "The condition did not come true in time.");
+            await Task.Delay(50);
+        }
+    }
+
     public void Dispose()
     {
         SqliteConnection.ClearAllPools();
