@@ -175,6 +175,9 @@ public sealed class BridgeTests : IAsyncLifetime
     {
         await PairAsync(accept: true);
         await _a.Provider.GetRequiredService<BridgeTransportRouter>().DisconnectAsync(_b.Id);
+        // The Settings page's LAN switch, off and at once on again.
+        await _b.Bridge.DisableLanAsync();
+        await _b.Bridge.EnableLanAsync();
         var scan = await _b.StoreAsync("auto synced");
         await _a.Provider.GetRequiredService<ISettingsService>().SaveBridgeSettingsAsync(new BridgeSettings { AutoConnect = true, AutoSync = true });
 
@@ -200,28 +203,29 @@ public sealed class BridgeTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Lan_server_drops_lines_that_are_no_message_and_frames_it_cannot_open()
+    public async Task Lan_server_takes_only_pairing_messages_plain_and_drops_bad_lines_and_frames_it_cannot_open()
     {
-        var target = Assert.Single(await _a.Bridge.DiscoverAsync());
+        await PairAsync(accept: true);
         var received = new List<BridgeMessage>();
         _b.Provider.GetRequiredService<BridgeTransportRouter>().MessageReceived += (_, m) => { lock (received) received.Add(m); };
-        BridgeMessage Ping(Guid sender) => new()
+        BridgeMessage Message(string type, Guid sender) => new()
         {
-            MessageId = Guid.NewGuid(), ProtocolVersion = "1.0", MessageType = BridgeMessageType.Ping,
+            MessageId = Guid.NewGuid(), ProtocolVersion = "1.0", MessageType = type,
             SenderDeviceId = sender, ReceiverDeviceId = _b.Id, TimestampUtc = DateTime.UtcNow, Payload = BridgeMessageSerializer.SerializePayload(new { }),
         };
         var stranger = Guid.NewGuid();
 
         using var client = new TcpClient();
-        await client.ConnectAsync(target.Address!, target.Port);
+        await client.ConnectAsync(IPAddress.Loopback, _b.Provider.GetRequiredService<LanOptions>().TcpPort);
         using var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\n" };
         await writer.WriteLineAsync("not json");
-        await writer.WriteLineAsync(EnvelopeCipher.SerializeFrame(EnvelopeCipher.Encrypt(Ping(stranger), new byte[32], stranger)));
-        await writer.WriteLineAsync(BridgeMessageSerializer.Serialize(Ping(_a.Id)));
+        await writer.WriteLineAsync(EnvelopeCipher.SerializeFrame(EnvelopeCipher.Encrypt(Message(BridgeMessageType.Ping, stranger), new byte[32], stranger)));
+        await writer.WriteLineAsync(BridgeMessageSerializer.Serialize(Message(BridgeMessageType.ScanResult, _a.Id)));
+        await writer.WriteLineAsync(BridgeMessageSerializer.Serialize(Message(BridgeMessageType.PairReject, stranger)));
 
+        // Lines are read in order, so once the last is raised the others have been dropped.
         await TestDatabase.Eventually(() => Task.FromResult(received.Count > 0));
-        await Task.Delay(200);
-        Assert.Equal(_a.Id, Assert.Single(received).SenderDeviceId);
+        Assert.Equal((BridgeMessageType.PairReject, stranger), (Assert.Single(received).MessageType, received[0].SenderDeviceId));
     }
 
     [Fact]

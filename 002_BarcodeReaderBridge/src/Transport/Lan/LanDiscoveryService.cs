@@ -17,6 +17,7 @@ public sealed class LanDiscoveryService : IDisposable
     private readonly LanOptions _options;
     private readonly IDeviceIdentityService _deviceIdentityService;
     private CancellationTokenSource? _responding;
+    private UdpClient? _responder;
 
     public LanDiscoveryService(LanOptions options, IDeviceIdentityService deviceIdentityService)
     {
@@ -32,15 +33,20 @@ public sealed class LanDiscoveryService : IDisposable
     public void StartResponding(int tcpPort)
     {
         if (_responding is not null) return;
-        var responder = new UdpClient(new IPEndPoint(IPAddress.Any, _options.DiscoveryPort));
+        _responder = new UdpClient(new IPEndPoint(IPAddress.Any, _options.DiscoveryPort));
         _responding = new CancellationTokenSource();
-        _ = RespondAsync(responder, tcpPort, _responding.Token);
+        _ = RespondAsync(_responder, tcpPort, _responding.Token);
     }
 
+    /// <summary>
+    /// Stops answering and releases the discovery port before it returns.
+    /// </summary>
     public void StopResponding()
     {
         _responding?.Cancel();
         _responding = null;
+        _responder?.Dispose();
+        _responder = null;
     }
 
     private async Task RespondAsync(UdpClient responder, int tcpPort, CancellationToken cancellationToken)
@@ -57,7 +63,7 @@ public sealed class LanDiscoveryService : IDisposable
                     var answer = new DiscoveryAnswer(identity.DeviceId, identity.DeviceName, identity.Platform, tcpPort);
                     await responder.SendAsync(JsonSerializer.SerializeToUtf8Bytes(answer), probe.RemoteEndPoint, cancellationToken);
                 }
-                catch (OperationCanceledException)
+                catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException)
                 {
                     return;
                 }
