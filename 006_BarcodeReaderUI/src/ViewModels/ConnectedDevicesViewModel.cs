@@ -50,10 +50,12 @@ public sealed partial class ConnectedDevicesViewModel : ObservableObject, System
 
         _pairingService.PairingRequested += OnPairingRequested;
 
-        // First automatic discovery runs 30 seconds after construction, then every 30 seconds on a
-        // thread-pool thread; the returned task is discarded, so failures surface only through the
-        // catch in DiscoverAsync.
-        _autoRefreshTimer = new System.Threading.Timer(_ => _ = DiscoverAsync(), state: null,
+        // First automatic discovery runs 30 seconds after construction, then every 30 seconds; the
+        // timer fires on a thread-pool thread, so each run is marshalled to the dispatcher, where
+        // the bound lists may change. The returned task is discarded, so failures surface only
+        // through the catch in DiscoverAsync. Nothing runs if no WPF application is running.
+        _autoRefreshTimer = new System.Threading.Timer(
+            _ => System.Windows.Application.Current?.Dispatcher.BeginInvoke(new System.Action(() => _ = DiscoverAsync())), state: null,
             dueTime: System.TimeSpan.FromSeconds(30), period: System.TimeSpan.FromSeconds(30));
     }
 

@@ -84,8 +84,8 @@ public sealed partial class ScanResultDetailViewModel : ObservableObject
         {
             return;
         }
-        // Phone values are passed as a tel: link for the system's default handler.
-        Process.Start(new ProcessStartInfo($"tel:{Scan.RawValue}") { UseShellExecute = true });
+        // A phone value is already a tel: link; it goes as it is to the system's default handler.
+        Process.Start(new ProcessStartInfo(Scan.RawValue) { UseShellExecute = true });
     }
 
     [RelayCommand]

@@ -47,6 +47,8 @@ public sealed partial class ScanViewModel : ObservableObject, IDisposable
         _bridgeService = bridgeService;
         _deviceRepository = deviceRepository;
         Detail = detail;
+        // The scanner outlives this page, so the page opens showing its current pause state.
+        IsPaused = _scannerService.IsPaused;
 
         _scannerService.ScanDecoded += OnScanDecoded;
         _scannerService.PreviewFrameAvailable += OnPreviewFrameAvailable;

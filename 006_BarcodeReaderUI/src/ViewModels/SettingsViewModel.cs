@@ -319,8 +319,10 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
         }
         else
         {
-            // Preserve the configured target even if it is not currently running.
+            // Preserve the configured target even if it is not currently running, and select it
+            // again, since clearing the list cleared the bound selection.
             RunningApplications.Insert(0, previousSelection);
+            AutoTypeTarget = previousSelection;
         }
     }
 
