@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using BarcodeReader.Application.Ports;
 using BarcodeReader.Application.Services;
 using BarcodeReader.Bridge;
+using BarcodeReader.Bridge.Pairing;
 using BarcodeReader.Bridge.Protocol;
 using BarcodeReader.Bridge.Sync;
 using BarcodeReader.Bridge.Transport;
@@ -116,6 +117,33 @@ public sealed class BridgeTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Pairing_attempt_ends_when_replaced_timed_out_or_answered_with_a_bad_key()
+    {
+        var target = Assert.Single(await _a.Bridge.DiscoverAsync());
+        var requests = 0;
+        _b.Pairing.PairingRequested += (_, _) => Interlocked.Increment(ref requests);
+        using var pairing = new PairingService(_a.Provider.GetRequiredService<BridgeTransportRouter>(),
+            _a.Provider.GetRequiredService<IDeviceIdentityService>(), _a.Provider.GetRequiredService<IPairingRepository>(),
+            _a.Provider.GetRequiredService<IDeviceRepository>(), _a.Provider.GetRequiredService<ISecretStore>(), TimeSpan.FromMilliseconds(500));
+
+        var first = await pairing.InitiatePairingAsync(target);
+        var second = await pairing.InitiatePairingAsync(target);
+        Assert.Equal(PairingOutcome.Failed, (await first.Completion.WaitAsync(TimeSpan.FromSeconds(5))).Outcome);
+        Assert.Equal(PairingOutcome.TimedOut, (await second.Completion.WaitAsync(TimeSpan.FromSeconds(5))).Outcome);
+
+        var attempt = await _a.Pairing.InitiatePairingAsync(target);
+        await TestDatabase.Eventually(() => Task.FromResult(Volatile.Read(ref requests) == 3));
+        await _b.Provider.GetRequiredService<BridgeTransportRouter>().SendAsync(new BridgeMessage
+        {
+            MessageId = Guid.NewGuid(), ProtocolVersion = "1.0", MessageType = BridgeMessageType.PairAccept,
+            SenderDeviceId = _b.Id, ReceiverDeviceId = _a.Id, TimestampUtc = DateTime.UtcNow,
+            Payload = BridgeMessageSerializer.SerializePayload(new PairAcceptPayload("B", "windows", "1.0", "1.0", Convert.ToBase64String(new byte[65]))),
+        });
+        Assert.Equal(PairingOutcome.Failed, (await attempt.Completion.WaitAsync(TimeSpan.FromSeconds(5))).Outcome);
+        Assert.Null(await _a.Provider.GetRequiredService<IPairingRepository>().GetByDeviceIdAsync(_b.Id));
+    }
+
+    [Fact]
     public async Task Shared_scan_is_stored_by_the_peer_and_its_queue_item_delivered()
     {
         await PairAsync(accept: true);
@@ -159,7 +187,9 @@ public sealed class BridgeTests : IAsyncLifetime
         var scans = _a.Provider.GetRequiredService<IScanRepository>();
 
         Assert.True((await _a.Bridge.RequestSyncAsync(_b.Id)).Success);
-        await TestDatabase.Eventually(async () => await scans.GetByIdAsync(kept.ScanId) is not null && await scans.GetTombstoneAsync(deleted.ScanId) is not null);
+        // A sync succeeds only once every item it brought is stored.
+        Assert.NotNull(await scans.GetByIdAsync(kept.ScanId));
+        Assert.NotNull(await scans.GetTombstoneAsync(deleted.ScanId));
 
         var synced = (await scans.GetByIdAsync(kept.ScanId))!;
         await scans.UpsertAsync(synced with { DisplayValue = "edited on A" });

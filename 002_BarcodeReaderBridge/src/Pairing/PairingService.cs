@@ -62,11 +62,23 @@ public sealed class PairingService : IPairingService, IDisposable
         var timeoutCts = new CancellationTokenSource(_pairingTimeout);
 
         var pending = new PendingOutgoing(keyExchange, completion, timeoutCts);
+        // A reply can answer only one request per device: a newer request ends the unanswered one.
+        if (_pendingOutgoing.TryRemove(target.DeviceId, out var replaced))
+        {
+            replaced.TimeoutCts.Dispose();
+            replaced.KeyExchange.Dispose();
+            replaced.Completion.TrySetResult(new PairingResult(
+                PairingOutcome.Failed,
+                string.Empty,
+                TrustRecord: null,
+                Reason: "A newer pairing request to this device replaced this one."));
+        }
         _pendingOutgoing[target.DeviceId] = pending;
 
         timeoutCts.Token.Register(() =>
         {
-            if (_pendingOutgoing.TryRemove(target.DeviceId, out _))
+            // Removes only this attempt's own entry, never a newer request's.
+            if (_pendingOutgoing.TryRemove(KeyValuePair.Create(target.DeviceId, pending)))
             {
                 keyExchange.Dispose();
                 completion.TrySetResult(new PairingResult(
@@ -101,7 +113,7 @@ public sealed class PairingService : IPairingService, IDisposable
         }
         catch (Exception ex)
         {
-            if (_pendingOutgoing.TryRemove(target.DeviceId, out _))
+            if (_pendingOutgoing.TryRemove(KeyValuePair.Create(target.DeviceId, pending)))
             {
                 timeoutCts.Dispose();
                 keyExchange.Dispose();
@@ -272,21 +284,35 @@ public sealed class PairingService : IPairingService, IDisposable
             return;
         }
 
-        var identity = await _deviceIdentityService.GetOrCreateAsync();
-        var derived = pending.KeyExchange.DeriveKeys(payload.PublicKey, identity.DeviceId, message.SenderDeviceId);
-        pending.KeyExchange.Dispose();
+        // The timeout is already cancelled, so a key that does not import or a trust that cannot be
+        // stored must end the attempt here.
+        try
+        {
+            var identity = await _deviceIdentityService.GetOrCreateAsync();
+            var derived = pending.KeyExchange.DeriveKeys(payload.PublicKey, identity.DeviceId, message.SenderDeviceId);
+            pending.KeyExchange.Dispose();
 
-        var record = await PersistTrustAsync(
-            message.SenderDeviceId,
-            payload.DeviceName,
-            payload.Platform,
-            derived.TrustKey,
-            CancellationToken.None);
+            var record = await PersistTrustAsync(
+                message.SenderDeviceId,
+                payload.DeviceName,
+                payload.Platform,
+                derived.TrustKey,
+                CancellationToken.None);
 
-        pending.Completion.TrySetResult(new PairingResult(
-            PairingOutcome.Accepted,
-            derived.PairingCode,
-            record));
+            pending.Completion.TrySetResult(new PairingResult(
+                PairingOutcome.Accepted,
+                derived.PairingCode,
+                record));
+        }
+        catch (Exception ex)
+        {
+            pending.KeyExchange.Dispose();
+            pending.Completion.TrySetResult(new PairingResult(
+                PairingOutcome.Failed,
+                string.Empty,
+                TrustRecord: null,
+                Reason: ex.Message));
+        }
     }
 
     private void HandlePairReject(BridgeMessage message)

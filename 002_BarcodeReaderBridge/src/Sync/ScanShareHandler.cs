@@ -252,6 +252,10 @@ public sealed class ScanShareHandler : IDisposable
         {
             // The insert is still in flight — hold the toggle until it lands.
             _pendingFavorites.Hold(payload.ScanId, isFavorite, payload.ChangedAtUtc);
+            // The scan may have landed, and its held changes been looked for, between the failed
+            // apply and the hold: applying once more covers that, and replaying the held copy later
+            // changes nothing.
+            await _conflictResolver.ApplyFavoriteChangeAsync(payload.ScanId, isFavorite, payload.ChangedAtUtc);
         }
     }
 

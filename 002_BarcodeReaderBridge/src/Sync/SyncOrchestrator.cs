@@ -55,6 +55,15 @@ public sealed class SyncOrchestrator : IDisposable
 
         // Slides forward on every sync.response / sync.item received from the responder.
         public DateTime LastActivityUtc { get; set; } = DateTime.UtcNow;
+
+        /// <summary>
+        /// Stamped on this sync's request; replies that echo another RequestId belong to an earlier
+        /// sync with the same peer and are ignored.
+        /// </summary>
+        public Guid RequestId { get; } = Guid.NewGuid();
+
+        // The applies of the sync.items received, awaited before the cursor is stored.
+        public ConcurrentQueue<Task> ItemApplies { get; } = new();
     }
 
     public SyncOrchestrator(
@@ -106,7 +115,7 @@ public sealed class SyncOrchestrator : IDisposable
             var cursorUtc = await GetCursorAsync(targetDeviceId, cancellationToken);
             // Used as both MessageId and RequestId so the responder's echo of RequestId matches
             // this request either way.
-            var requestId = Guid.NewGuid();
+            var requestId = session.RequestId;
 
             await _transport.SendAsync(new BridgeMessage
             {
@@ -129,6 +138,9 @@ public sealed class SyncOrchestrator : IDisposable
             // Gets only the caller's token; the idle window is enforced inside the loop rather
             // than by a fixed deadline.
             var complete = await WaitForCompleteWithResetAsync(session, cancellationToken);
+            // Every item must be stored before the cursor moves past it; one that failed fails the
+            // sync, so the next one sends it again.
+            await Task.WhenAll(session.ItemApplies);
 
             // Closing sync.ack: no completion source, no retry loop, no per-item ack.
             await _transport.SendAsync(new BridgeMessage
@@ -214,9 +226,12 @@ public sealed class SyncOrchestrator : IDisposable
                 HandleSyncResponse(message);
                 break;
             case "sync.item":
-                // Also fire-and-forget, so items may be applied concurrently and in any order, and
-                // sync.complete can be handled before earlier items finish applying.
-                _ = HandleSyncItemAsync(message);
+                // Not awaited here, so items may be applied concurrently and in any order; the
+                // requester awaits them all once sync.complete arrives.
+                if (TryGetSession(message, out var session))
+                {
+                    session.ItemApplies.Enqueue(HandleSyncItemAsync(message));
+                }
                 break;
             case "sync.complete":
                 HandleSyncComplete(message);
@@ -226,7 +241,7 @@ public sealed class SyncOrchestrator : IDisposable
 
     private void HandleSyncResponse(BridgeMessage message)
     {
-        if (!_activeRequests.TryGetValue(message.SenderDeviceId, out var session))
+        if (!TryGetSession(message, out var session))
         {
             return; // no matching in-flight request for this peer.
         }
@@ -239,7 +254,7 @@ public sealed class SyncOrchestrator : IDisposable
 
     private async Task HandleSyncItemAsync(BridgeMessage message)
     {
-        if (!_activeRequests.TryGetValue(message.SenderDeviceId, out var session))
+        if (!TryGetSession(message, out var session))
         {
             return;
         }
@@ -275,7 +290,7 @@ public sealed class SyncOrchestrator : IDisposable
 
     private void HandleSyncComplete(BridgeMessage message)
     {
-        if (!_activeRequests.TryGetValue(message.SenderDeviceId, out var session))
+        if (!TryGetSession(message, out var session))
         {
             return;
         }
@@ -292,6 +307,12 @@ public sealed class SyncOrchestrator : IDisposable
         }
     }
 
+    /// <summary>
+    /// The in-flight sync with the message's sender, when the message answers that sync's request.
+    /// </summary>
+    private bool TryGetSession(BridgeMessage message, out RequesterSession session) =>
+        _activeRequests.TryGetValue(message.SenderDeviceId, out session!) && message.RequestId == session.RequestId;
+
     private async Task HandleSyncRequestAsync(BridgeMessage message)
     {
         SyncRequestPayload payload;
@@ -305,14 +326,15 @@ public sealed class SyncOrchestrator : IDisposable
         }
 
         var identity = await _deviceIdentityService.GetOrCreateAsync();
+        // Sent back in sync.complete as the requester's next cursor; taken before the queries, so a
+        // change made while they run is sent again by the next sync rather than skipped.
+        var syncStartedAtUtc = DateTime.UtcNow;
         // Both queries run before sync.response so the announced count matches exactly what is
         // streamed.
         var changedScans = await _scanRepository.GetChangedSinceAsync(payload.SinceUtc);
         var tombstones = await _scanRepository.GetTombstonesSinceAsync(payload.SinceUtc);
         // Falls back to MessageId when the request carries no RequestId.
         var requestId = message.RequestId ?? message.MessageId;
-        // Sent back in sync.complete as the requester's next cursor.
-        var syncStartedAtUtc = DateTime.UtcNow;
 
         await _transport.SendAsync(new BridgeMessage
         {
