@@ -55,8 +55,10 @@ public sealed class OpenCvCameraCaptureService : ICameraCaptureService, IDisposa
             IsRunning = true;
             _loopCts = new CancellationTokenSource();
             // The loop runs on its own task, so StartAsync completes once the camera is open
-            // rather than when capture ends.
-            _loopTask = Task.Run(() => CaptureLoop(capture, _loopCts.Token));
+            // rather than when capture ends. Its token is taken now: a stop, or a stop and a new
+            // start, may change the field before the task begins.
+            var token = _loopCts.Token;
+            _loopTask = Task.Run(() => CaptureLoop(capture, token));
         }, cancellationToken);
     }
 
@@ -74,8 +76,15 @@ public sealed class OpenCvCameraCaptureService : ICameraCaptureService, IDisposa
             }
 
             // Handlers run on the capture thread and each receives its own copied buffer, so the
-            // reused Mat can be overwritten by the next read.
-            FrameCaptured?.Invoke(this, OpenCvFrameConverter.ToBgr24Frame(mat));
+            // reused Mat can be overwritten by the next read. A frame whose conversion or handler
+            // throws is dropped, as a failed read is, so it does not end capture.
+            try
+            {
+                FrameCaptured?.Invoke(this, OpenCvFrameConverter.ToBgr24Frame(mat));
+            }
+            catch (Exception)
+            {
+            }
         }
     }
 
@@ -99,13 +108,17 @@ public sealed class OpenCvCameraCaptureService : ICameraCaptureService, IDisposa
 
         return Task.Run(() =>
         {
-            // The loop gets at most 2 seconds to notice cancellation before the device is
-            // released.
-            try { loopTask?.Wait(TimeSpan.FromSeconds(2)); }
+            // The device is released only once the loop has ended, so a read still blocked after
+            // the cancel never has its capture freed under it; the stop waits at most 2 seconds
+            // for that.
+            var released = (loopTask ?? Task.CompletedTask).ContinueWith(_ =>
+            {
+                capture?.Release();
+                capture?.Dispose();
+                loopCts?.Dispose();
+            });
+            try { released.Wait(TimeSpan.FromSeconds(2)); }
             catch (AggregateException) { }
-            capture?.Release();
-            capture?.Dispose();
-            loopCts?.Dispose();
         });
     }
 
