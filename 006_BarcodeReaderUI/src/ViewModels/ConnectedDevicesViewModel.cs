@@ -52,10 +52,14 @@ public sealed partial class ConnectedDevicesViewModel : ObservableObject, System
 
         // First automatic discovery runs 30 seconds after construction, then every 30 seconds; the
         // timer fires on a thread-pool thread, so each run is marshalled to the dispatcher, where
-        // the bound lists may change. The returned task is discarded, so failures surface only
-        // through the catch in DiscoverAsync. Nothing runs if no WPF application is running.
+        // the bound lists may change. It goes through the command, which skips it while a search
+        // is running and disables the button while it runs; failures surface only through the
+        // catch in DiscoverAsync. Nothing runs if no WPF application is running.
         _autoRefreshTimer = new System.Threading.Timer(
-            _ => System.Windows.Application.Current?.Dispatcher.BeginInvoke(new System.Action(() => _ = DiscoverAsync())), state: null,
+            _ => System.Windows.Application.Current?.Dispatcher.BeginInvoke(new System.Action(() =>
+            {
+                if (DiscoverCommand.CanExecute(null)) DiscoverCommand.Execute(null);
+            })), state: null,
             dueTime: System.TimeSpan.FromSeconds(30), period: System.TimeSpan.FromSeconds(30));
     }
 

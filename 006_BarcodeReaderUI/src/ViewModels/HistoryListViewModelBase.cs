@@ -24,6 +24,12 @@ public abstract partial class HistoryListViewModelBase : CommunityToolkit.Mvvm.C
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
     private bool _isLoading;
 
+    /// <summary>
+    /// Counts the refreshes started, so only the latest one fills the list and ends the loading
+    /// state.
+    /// </summary>
+    private int _refreshCount;
+
     protected HistoryListViewModelBase(IHistoryService historyService, ScanResultDetailViewModel detail)
     {
         HistoryService = historyService;
@@ -61,11 +67,16 @@ public abstract partial class HistoryListViewModelBase : CommunityToolkit.Mvvm.C
     public async Task RefreshAsync()
     {
         // IsLoading is reset in finally so a failed query never leaves the page stuck in its
-        // loading state.
+        // loading state; a refresh overtaken by a newer one changes neither it nor the list.
+        var refresh = ++_refreshCount;
         IsLoading = true;
         try
         {
             var results = await HistoryService.QueryAsync(BuildQuery());
+            if (refresh != _refreshCount)
+            {
+                return;
+            }
             // The list is cleared only after the query returns, so it keeps showing old results
             // while a query is pending.
             Items.Clear();
@@ -76,7 +87,10 @@ public abstract partial class HistoryListViewModelBase : CommunityToolkit.Mvvm.C
         }
         finally
         {
-            IsLoading = false;
+            if (refresh == _refreshCount)
+            {
+                IsLoading = false;
+            }
         }
     }
 

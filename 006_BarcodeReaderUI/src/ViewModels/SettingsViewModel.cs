@@ -7,6 +7,7 @@ using BarcodeReader.UI.Theming;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
+using Serilog;
 
 namespace BarcodeReader.UI.ViewModels;
 
@@ -75,10 +76,16 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
 
     /// <summary>
     /// Starts true so that the property assignments made while loading fire the generated change
-    /// handlers without saving or reconnecting; LoadAsync clears it only after every section has
-    /// been read.
+    /// handlers without saving or reconnecting; LoadAsync clears it once loading ends, even when a
+    /// read fails.
     /// </summary>
     private bool _isLoading = true;
+
+    /// <summary>
+    /// The entry shown for a saved target that is not running, labelled in place of a window title,
+    /// and the title hint saved with it, which saving keeps.
+    /// </summary>
+    private (RunningAppInfo Entry, string? TitleHint)? _notRunningTarget;
 
     public SettingsViewModel(
         ISettingsService settingsService,
@@ -98,53 +105,64 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
         // Runs before LoadAsync so the saved auto-type target can be matched against the current
         // window snapshot instead of always being shown as not running.
         RefreshRunningApplications();
-        // Fire-and-forget: an exception thrown by a settings read is not observed here and leaves
-        // _isLoading true, so later changes are not saved.
+        // Fire-and-forget: LoadAsync logs a failed settings read itself and still ends loading, so
+        // later changes are saved.
         _ = LoadAsync();
     }
 
     private async Task LoadAsync()
     {
-        var scanner = await _settingsService.GetScannerSettingsAsync();
-        FlashEnabled = scanner.FlashEnabled;
-        SoundEnabled = scanner.SoundEnabled;
-        AutoSave = scanner.AutoSave;
-        // Only on/off is exposed; any positive window, whether 1 or 30 seconds, reads as enabled
-        // and is saved back as 5 seconds.
-        PreventDuplicateScans = scanner.DuplicateScanWindowSeconds > 0;
-
-        var appearance = await _settingsService.GetAppearanceSettingsAsync();
-        Theme = appearance.Theme;
-
-        var bridge = await _settingsService.GetBridgeSettingsAsync();
-        LanEnabled = bridge.LanEnabled;
-        BluetoothEnabled = bridge.BluetoothEnabled;
-        AutoConnect = bridge.AutoConnect;
-        AutoSync = bridge.AutoSync;
-
-        var privacy = await _settingsService.GetPrivacySettingsAsync();
-        LocalOnly = privacy.LocalOnly;
-        AllowSharing = privacy.AllowSharing;
-
-        var autoType = await _settingsService.GetAutoTypeSettingsAsync();
-        AutoTypeTrailingKey = autoType.TrailingKey;
-        if (!string.IsNullOrWhiteSpace(autoType.TargetProcessName))
+        try
         {
-            var match = RunningApplications.FirstOrDefault(a =>
-                string.Equals(a.ProcessName, autoType.TargetProcessName, StringComparison.OrdinalIgnoreCase));
-            // Keep the saved target selectable even before/after refreshing
-            // the snapshot, so Settings always shows what is configured.
-            AutoTypeTarget = match ?? new RunningAppInfo(autoType.TargetProcessName, "(not currently running)");
-            if (match is null)
-            {
-                RunningApplications.Insert(0, AutoTypeTarget);
-            }
-        }
-        // Assigned after the target so the enabled flag never applies to a stale or missing
-        // selection while loading.
-        AutoTypeEnabled = autoType.IsEnabled;
+            var scanner = await _settingsService.GetScannerSettingsAsync();
+            FlashEnabled = scanner.FlashEnabled;
+            SoundEnabled = scanner.SoundEnabled;
+            AutoSave = scanner.AutoSave;
+            // Only on/off is exposed; any positive window, whether 1 or 30 seconds, reads as enabled
+            // and is saved back as 5 seconds.
+            PreventDuplicateScans = scanner.DuplicateScanWindowSeconds > 0;
 
-        _isLoading = false;
+            var appearance = await _settingsService.GetAppearanceSettingsAsync();
+            Theme = appearance.Theme;
+
+            var bridge = await _settingsService.GetBridgeSettingsAsync();
+            LanEnabled = bridge.LanEnabled;
+            BluetoothEnabled = bridge.BluetoothEnabled;
+            AutoConnect = bridge.AutoConnect;
+            AutoSync = bridge.AutoSync;
+
+            var privacy = await _settingsService.GetPrivacySettingsAsync();
+            LocalOnly = privacy.LocalOnly;
+            AllowSharing = privacy.AllowSharing;
+
+            var autoType = await _settingsService.GetAutoTypeSettingsAsync();
+            AutoTypeTrailingKey = autoType.TrailingKey;
+            if (!string.IsNullOrWhiteSpace(autoType.TargetProcessName))
+            {
+                var match = RunningApplications.FirstOrDefault(a =>
+                    string.Equals(a.ProcessName, autoType.TargetProcessName, StringComparison.OrdinalIgnoreCase));
+                // Keep the saved target selectable even before/after refreshing
+                // the snapshot, so Settings always shows what is configured.
+                AutoTypeTarget = match ?? new RunningAppInfo(autoType.TargetProcessName, "(not currently running)");
+                if (match is null)
+                {
+                    _notRunningTarget = (AutoTypeTarget, autoType.TargetWindowTitleHint);
+                    RunningApplications.Insert(0, AutoTypeTarget);
+                }
+            }
+            // Assigned after the target so the enabled flag never applies to a stale or missing
+            // selection while loading.
+            AutoTypeEnabled = autoType.IsEnabled;
+        }
+        catch (Exception ex)
+        {
+            // The sections not read show their defaults; a change saves what is shown.
+            Log.Error(ex, "Loading settings failed");
+        }
+        finally
+        {
+            _isLoading = false;
+        }
     }
 
     private void SaveScanner()
@@ -288,7 +306,9 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
         {
             IsEnabled = AutoTypeEnabled,
             TargetProcessName = AutoTypeTarget?.ProcessName,
-            TargetWindowTitleHint = AutoTypeTarget?.WindowTitle,
+            TargetWindowTitleHint = _notRunningTarget is { } notRunning && notRunning.Entry == AutoTypeTarget
+                ? notRunning.TitleHint
+                : AutoTypeTarget?.WindowTitle,
             TrailingKey = AutoTypeTrailingKey,
         });
     }
