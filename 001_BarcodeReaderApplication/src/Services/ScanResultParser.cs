@@ -83,9 +83,10 @@ public sealed partial class ScanResultParser : IScanResultParser
 
     private static (ResultType, string, string) ClassifyWifi(string raw)
     {
-        // Example: "WIFI:S:Home;T:WPA;P:a\;b;;" gives body "S:Home;T:WPA;P:a\;b", and the password
-        // becomes "a;b" after unescaping.
-        var body = raw[5..].TrimEnd(';');
+        // Example: "WIFI:S:Home;T:WPA;P:a\;b;;" gives body "S:Home;T:WPA;P:a\;b;;", and the
+        // password becomes "a;b" after unescaping. The closing ';' are left to the field pattern,
+        // so an escaped ';' at the end of the last value stays in it.
+        var body = raw[5..];
         string? ssid = null, security = null, password = null;
         bool hidden = false;
 

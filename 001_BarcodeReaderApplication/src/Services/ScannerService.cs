@@ -70,8 +70,9 @@ public sealed class ScannerService : IScannerService, IDisposable
         _settings = await _settingsService.GetScannerSettingsAsync(cancellationToken);
         _selectedCameraId ??= _settings.PreferredCameraId;
         // Subscribing before the capture starts means the first frames are not missed; StopAsync
-        // removes the handler again, so start and stop must stay paired or frames would be handled
-        // twice.
+        // removes the handler again, and so does a start first, so a start retried after a failure
+        // or made while running never handles frames twice.
+        _cameraCaptureService.FrameCaptured -= OnFrameCaptured;
         _cameraCaptureService.FrameCaptured += OnFrameCaptured;
         await _cameraCaptureService.StartAsync(_selectedCameraId, cancellationToken);
         // The torch is switched on only when the device reports support for it.
