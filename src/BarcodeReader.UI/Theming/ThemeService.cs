@@ -21,7 +21,7 @@ public sealed class ThemeService : IThemeService
             dictionaries.Remove(current);
         dictionaries.Add(new ResourceDictionary
         {
-            Source = new Uri($"pack://application:,,,/BarcodeReader.UI;component/src/Theming/{(dark ? "Dark" : "Light")}.xaml"),
+            Source = new Uri($"pack://application:,,,/BarcodeReader.UI;component/Theming/{(dark ? "Dark" : "Light")}.xaml"),
         });
     }
 
