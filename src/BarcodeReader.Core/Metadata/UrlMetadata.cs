@@ -1,0 +1,3 @@
+namespace BarcodeReader.Core.Metadata;
+
+public sealed record UrlMetadata(string Url);
