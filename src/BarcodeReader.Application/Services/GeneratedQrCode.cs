@@ -1,6 +1,6 @@
 namespace BarcodeReader.Application.Services;
 
 /// <summary>
-/// Результат генерации QR-кода.
+/// The result of generating a QR code: the text encoded and its PNG image.
 /// </summary>
 public sealed record GeneratedQrCode(string EncodedText, byte[] PngBytes);

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using BarcodeReader.Application.Services;
 using BarcodeReader.Application.Services.Json;
 using BarcodeReader.Core;
 using BarcodeReader.Core.Metadata;
