@@ -4,8 +4,8 @@ namespace BarcodeReader.Application.Ports;
 
 /// <summary>
 /// A format-agnostic decoded barcode result: the symbology plus the raw payload,
-/// independent of which decoder produced it (FR-WINDOWS-005) — an image file
-/// (FR-WINDOWS-025) and a <see cref="CapturedFrame"/> from the live camera both
+/// independent of which decoder produced it — an image file
+/// and a <see cref="CapturedFrame"/> from the live camera both
 /// decode to this.
 /// </summary>
 public sealed record DecodedBarcode(BarcodeFormat Format, string RawValue);
@@ -16,13 +16,12 @@ public sealed record DecodedBarcode(BarcodeFormat Format, string RawValue);
 /// </summary>
 public interface IBarcodeDecoder
 {
-    /// <summary>Decodes a barcode/QR from a captured frame (FR-WINDOWS-005, FR-WINDOWS-013).</summary>
+    /// <summary>Decodes a barcode/QR from a captured frame.</summary>
     /// <returns>The decoded result, or <c>null</c> when no barcode was found.</returns>
     DecodedBarcode? Decode(CapturedFrame frame);
 
     /// <summary>
-    /// Decodes a barcode/QR from an image file at <paramref name="filePath"/>
-    /// (FR-WINDOWS-025).
+    /// Decodes a barcode/QR from an image file at <paramref name="filePath"/>.
     /// </summary>
     /// <returns>The decoded result, or <c>null</c> when no barcode was found.</returns>
     DecodedBarcode? DecodeFromFile(string filePath);

@@ -29,20 +29,20 @@ public interface ICameraCaptureService : System.IDisposable
     /// <summary>Current zoom factor (1.0 = no zoom).</summary>
     double Zoom { get; }
 
-    /// <summary>Raised for each captured frame (FR-WINDOWS-003).</summary>
+    /// <summary>Raised for each captured frame.</summary>
     event System.EventHandler<CapturedFrame> FrameCaptured;
 
     /// <summary>
-    /// Starts the capture session against <paramref name="cameraId"/> (FR-WINDOWS-003/009).
+    /// Starts the capture session against <paramref name="cameraId"/>.
     /// </summary>
     Task StartAsync(string cameraId, CancellationToken cancellationToken = default);
 
     /// <summary>Stops the capture session and releases the device.</summary>
     Task StopAsync();
 
-    /// <summary>Turns the torch on or off (FR-WINDOWS-011).</summary>
+    /// <summary>Turns the torch on or off.</summary>
     Task SetTorchAsync(bool on);
 
-    /// <summary>Sets the zoom factor (FR-WINDOWS-010).</summary>
+    /// <summary>Sets the zoom factor.</summary>
     Task SetZoomAsync(double zoom);
 }

@@ -7,13 +7,12 @@ using BarcodeReader.Core;
 namespace BarcodeReader.Application.Ports;
 
 /// <summary>
-/// Persistence port for the <see cref="KnownDevice"/> referential table
-/// (FR-MULTIDEVICE-006, FR-MULTIDEVICE-007).
+/// Persistence port for the <see cref="KnownDevice"/> referential table.
 /// </summary>
 public interface IDeviceRepository
 {
     /// <summary>
-    /// Every KnownDevice row in the referential table (FR-MULTIDEVICE-006).
+    /// Every KnownDevice row in the referential table.
     /// </summary>
     Task<IReadOnlyList<KnownDevice>> GetAllAsync(CancellationToken cancellationToken = default);
 

@@ -6,13 +6,13 @@ using BarcodeReader.Core;
 namespace BarcodeReader.Application.Ports;
 
 /// <summary>
-/// A running top-level application window offered as an AutoType target
-/// (FR-WINDOWS-016): its process name and visible window title.
+/// A running top-level application window offered as an AutoType target:
+/// its process name and visible window title.
 /// </summary>
 public sealed record RunningAppInfo(string ProcessName, string WindowTitle);
 
 /// <summary>
-/// A typed result from an AutoType delivery attempt (FR-WINDOWS-019): success,
+/// A typed result from an AutoType delivery attempt: success,
 /// or a <b>reason</b>. <paramref name="FailureReason"/> is set when
 /// <paramref name="Success"/> is <c>false</c> and names the actual cause.
 /// </summary>
@@ -29,30 +29,28 @@ public sealed record AutoTypeDeliveryResult(bool Success, string? FailureReason 
 /// Platform-neutral keystroke-injection contract, consumed by feature services
 /// and never by native Win32 APIs directly. Enumerates running top-level
 /// application windows and delivers a scan result's value into a chosen
-/// target (FR-WINDOWS-016/017/018/019). Failures surface as a typed
+/// target. Failures surface as a typed
 /// <see cref="AutoTypeDeliveryResult"/>.
 /// </summary>
 public interface IKeyboardInjector
 {
     /// <summary>
-    /// Running top-level application windows offered as AutoType targets
-    /// (FR-WINDOWS-016).
+    /// Running top-level application windows offered as AutoType targets.
     /// </summary>
     IReadOnlyList<RunningAppInfo> GetRunningApplications();
 
     /// <summary>
     /// Types <paramref name="text"/> into the target window owned by
     /// <paramref name="processName"/> and finally presses
-    /// <paramref name="trailingKey"/> (FR-WINDOWS-017, FR-WINDOWS-018).
+    /// <paramref name="trailingKey"/>.
     /// </summary>
     /// <param name="processName">The target window's owning process name, as chosen in
-    /// <see cref="GetRunningApplications"/> (FR-WINDOWS-016).</param>
+    /// <see cref="GetRunningApplications"/>.</param>
     /// <param name="windowTitleHint">Matches the window currently owned
     /// by <paramref name="processName"/> to disambiguate a process with
     /// multiple windows.</param>
     /// <param name="text">The text to deliver.</param>
-    /// <param name="trailingKey">Key appended after the text
-    /// (FR-WINDOWS-018).</param>
+    /// <param name="trailingKey">Key appended after the text.</param>
     Task<AutoTypeDeliveryResult> TypeIntoAsync(
         string processName,
         string? windowTitleHint,

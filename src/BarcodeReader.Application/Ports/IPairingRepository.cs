@@ -7,7 +7,7 @@ using BarcodeReader.Core;
 namespace BarcodeReader.Application.Ports;
 
 /// <summary>
-/// Persistence port for the pairing trust store (FR-MULTIDEVICE-009): one
+/// Persistence port for the pairing trust store: one
 /// <see cref="TrustRecord"/> per known peer.
 /// </summary>
 public interface IPairingRepository

@@ -8,11 +8,10 @@ using BarcodeReader.Core;
 namespace BarcodeReader.Application.Ports;
 
 /// <summary>
-/// Persistence port for the scan-history aggregate (FR-HISTORY-001..006). All
+/// Persistence port for the scan-history aggregate. All
 /// reads exclude tombstoned (soft-deleted) rows by default; only the
 /// sync-merge queries (<see cref="GetChangedSinceAsync"/>,
-/// <see cref="GetTombstonesSinceAsync"/>) deliberately see them
-/// (FR-HISTORY-011..014).
+/// <see cref="GetTombstonesSinceAsync"/>) deliberately see them.
 /// </summary>
 public interface IScanRepository
 {
@@ -31,12 +30,12 @@ public interface IScanRepository
     Task UpsertAsync(ScanResult scan, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Tombstones the scan rather than removing the row (FR-HISTORY-005;
-    /// <paramref name="deletedAtUtc"/> is supplied by the caller).
+    /// Tombstones the scan rather than removing the row
+    /// (<paramref name="deletedAtUtc"/> is supplied by the caller).
     /// </summary>
     Task DeleteAsync(Guid scanId, DateTime deletedAtUtc, CancellationToken cancellationToken = default);
 
-    /// <summary>Tombstones every scan (FR-DEVICE-007, FR-HISTORY-012).</summary>
+    /// <summary>Tombstones every scan.</summary>
     Task DeleteAllAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
@@ -50,7 +49,7 @@ public interface IScanRepository
 
     /// <summary>
     /// Whether a non-tombstoned scan with the same raw value exists at or
-    /// after <paramref name="sinceUtc"/> (FR-HISTORY-002).
+    /// after <paramref name="sinceUtc"/>.
     /// </summary>
     Task<bool> ExistsRecentDuplicateAsync(
         string rawValue,
@@ -60,7 +59,7 @@ public interface IScanRepository
     /// <summary>
     /// Scans (including tombstones — sync propagates deletes as well as
     /// edits) changed strictly after <paramref name="sinceUtc"/>;
-    /// <c>null</c> returns everything (FR-HISTORY-011/013).
+    /// <c>null</c> returns everything.
     /// </summary>
     Task<IReadOnlyList<ScanResult>> GetChangedSinceAsync(
         DateTime? sinceUtc,

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace BarcodeReader.Application.Ports;
 
 /// <summary>
-/// Secret storage (FR-MULTIDEVICE-034/040), kept apart from ordinary settings.
+/// Secret storage, kept apart from ordinary settings.
 /// </summary>
 public interface ISecretStore
 {

@@ -6,7 +6,7 @@ using BarcodeReader.Core;
 namespace BarcodeReader.Application.Ports;
 
 /// <summary>
-/// Persistence port for the durable offline sync queue (FR-MULTIDEVICE-026).
+/// Persistence port for the durable offline sync queue.
 /// </summary>
 public interface ISyncQueueRepository
 {
@@ -14,7 +14,7 @@ public interface ISyncQueueRepository
     Task<long> EnqueueAsync(SyncQueueItem item, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Items still waiting in the durable offline queue (FR-MULTIDEVICE-026).
+    /// Items still waiting in the durable offline queue.
     /// </summary>
     Task<IReadOnlyList<SyncQueueItem>> GetPendingAsync(CancellationToken cancellationToken = default);
 

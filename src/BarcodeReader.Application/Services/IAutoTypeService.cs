@@ -8,17 +8,17 @@ using BarcodeReader.Core;
 namespace BarcodeReader.Application.Services;
 
 /// <summary>
-/// AutoType feature facade (FR-WINDOWS-016/017/018/019/020): enumerates
-/// running target windows and sends explicit test values (FR-WINDOWS-027).
+/// AutoType feature facade: enumerates
+/// running target windows and sends explicit test values.
 /// </summary>
 public interface IAutoTypeService
 {
     /// <summary>
-    /// Candidate target windows the user picks from for AutoType (FR-WINDOWS-016).
+    /// Candidate target windows the user picks from for AutoType.
     /// </summary>
     IReadOnlyList<RunningAppInfo> GetRunningApplications();
 
-    /// <summary>An explicit test value / test delivery (FR-WINDOWS-027), surfaced the same way as a real delivery.</summary>
+    /// <summary>An explicit test value / test delivery, surfaced the same way as a real delivery.</summary>
     Task<AutoTypeDeliveryResult> SendTestValueAsync(CancellationToken cancellationToken = default);
 
     /// <summary>

@@ -29,8 +29,8 @@ public enum BridgeSendStatus
 
 /// <summary>
 /// Coordination contract for local-network pairing, device-to-device
-/// communication, and shared scan-data delivery (FR-MULTIDEVICE-001), over
-/// LAN and Bluetooth transports (FR-MULTIDEVICE-027).
+/// communication, and shared scan-data delivery, over
+/// LAN and Bluetooth transports.
 /// </summary>
 public interface IBridgeService
 {
@@ -39,7 +39,7 @@ public interface IBridgeService
     /// </summary>
     ConnectionState State { get; }
 
-    /// <summary>Paired (trust-stored) peers, online and offline alike (FR-MULTIDEVICE-015).</summary>
+    /// <summary>Paired (trust-stored) peers, online and offline alike.</summary>
     IReadOnlyList<TrustRecord> TrustedDevices { get; }
 
     /// <summary>
@@ -50,11 +50,11 @@ public interface IBridgeService
     /// <summary>A scan arrived from a paired peer.</summary>
     event EventHandler<ScanResult>? ScanReceived;
 
-    /// <summary>Lists currently discoverable peers (FR-MULTIDEVICE-001, FR-MULTIDEVICE-016).</summary>
+    /// <summary>Lists currently discoverable peers.</summary>
     Task<IReadOnlyList<DiscoveredDeviceInfo>> DiscoverAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Gated behind a TrustRecord set up by IPairingService (FR-MULTIDEVICE-013/019); the result
+    /// Gated behind a TrustRecord set up by IPairingService; the result
     /// reports the outcome.
     /// </summary>
     Task<BridgeOperationResult> ConnectAsync(
@@ -67,41 +67,41 @@ public interface IBridgeService
     Task DisconnectAsync(Guid deviceId, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Sends one scan (FR-MULTIDEVICE-002/004) to a specific paired peer
-    /// (FR-MULTIDEVICE-003): every call names its own target explicitly.
+    /// Sends one scan to a specific paired peer:
+    /// every call names its own target explicitly.
     /// </summary>
     Task<BridgeOperationResult> ShareScanAsync(
         ScanResult scan,
         Guid targetDeviceId,
         CancellationToken cancellationToken = default);
 
-    /// <summary>Asks a paired peer for a delta sync (FR-MULTIDEVICE-025).</summary>
+    /// <summary>Asks a paired peer for a delta sync.</summary>
     Task<BridgeOperationResult> RequestSyncAsync(
         Guid targetDeviceId,
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Removes the pairing with a peer (FR-MULTIDEVICE-022/033) — local
-    /// history stays (FR-MULTIDEVICE-008).
+    /// Removes the pairing with a peer — local
+    /// history stays.
     /// </summary>
     Task UnpairAsync(Guid deviceId, CancellationToken cancellationToken = default);
 
-    /// <summary>Re-reads trusted devices from the trust store (FR-MULTIDEVICE-015/023).</summary>
+    /// <summary>Re-reads trusted devices from the trust store.</summary>
     Task RefreshTrustedDevicesAsync(CancellationToken cancellationToken = default);
 
-    /// <summary>Enables the LAN transport (FR-SETTINGS-017).</summary>
+    /// <summary>Enables the LAN transport.</summary>
     Task EnableLanAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Counterpart of EnableLanAsync (FR-SETTINGS-017).
+    /// Counterpart of EnableLanAsync.
     /// </summary>
     Task DisableLanAsync(CancellationToken cancellationToken = default);
 
-    /// <summary>Enables the Bluetooth transport (FR-SETTINGS-017).</summary>
+    /// <summary>Enables the Bluetooth transport.</summary>
     Task EnableBluetoothAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Counterpart of EnableBluetoothAsync (FR-SETTINGS-017).
+    /// Counterpart of EnableBluetoothAsync.
     /// </summary>
     Task DisableBluetoothAsync(CancellationToken cancellationToken = default);
 }

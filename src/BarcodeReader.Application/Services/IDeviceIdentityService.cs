@@ -5,8 +5,8 @@ using BarcodeReader.Core;
 namespace BarcodeReader.Application.Services;
 
 /// <summary>
-/// Durable local device identity for bridge/pairing/sync features
-/// (FR-WINDOWS-015, FR-MULTIDEVICE-014). Identity is generated/loaded
+/// Durable local device identity for bridge/pairing/sync features.
+/// Identity is generated/loaded
 /// independently of history, so pairing works even when no scan has ever been
 /// saved locally.
 /// </summary>
@@ -18,6 +18,6 @@ public interface IDeviceIdentityService
     /// </summary>
     Task<DeviceIdentity> GetOrCreateAsync(CancellationToken cancellationToken = default);
 
-    /// <summary>Updates the persisted device display name (FR-MULTIDEVICE-009).</summary>
+    /// <summary>Updates the persisted device display name.</summary>
     Task SetDeviceNameAsync(string name, CancellationToken cancellationToken = default);
 }

@@ -6,7 +6,7 @@ using BarcodeReader.Core;
 
 namespace BarcodeReader.Application.Services;
 
-/// <summary>Sort order of a history query (FR-HISTORY-007).</summary>
+/// <summary>Sort order of a history query.</summary>
 public enum HistorySortOrder
 {
     /// <summary>
@@ -26,8 +26,7 @@ public enum HistoryExportFormat
 }
 
 /// <summary>
-/// Persistence/query/management contract for scan history
-/// (FR-HISTORY-001..009).
+/// Persistence/query/management contract for scan history.
 /// </summary>
 public interface IHistoryService
 {
@@ -53,7 +52,7 @@ public interface IHistoryService
     /// </summary>
     Task DeleteAsync(Guid scanId, CancellationToken cancellationToken = default);
 
-    /// <summary>Tombstones every scan (FR-DEVICE-007, FR-HISTORY-012).</summary>
+    /// <summary>Tombstones every scan.</summary>
     Task DeleteAllAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
@@ -65,7 +64,7 @@ public interface IHistoryService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Exports the filtered/sorted set (FR-HISTORY-009) to
+    /// Exports the filtered/sorted set to
     /// <paramref name="filePath"/>; returns that same path on success.
     /// </summary>
     Task<string> ExportAsync(

@@ -20,10 +20,10 @@ public enum PairingOutcome
 }
 
 /// <summary>
-/// Device-pairing workflow (FR-MULTIDEVICE-009..013) — distinct from
+/// Device-pairing workflow — distinct from
 /// <see cref="IBridgeService"/>'s transfer/connect operations: pairing
 /// establishes a <see cref="TrustRecord"/> that later connect/transfer
-/// operations are gated behind (FR-MULTIDEVICE-013/019).
+/// operations are gated behind.
 /// </summary>
 public interface IPairingService
 {

@@ -3,7 +3,7 @@ using BarcodeReader.Core;
 namespace BarcodeReader.Application.Services;
 
 /// <summary>
-/// Generate-QR feature service (FR-GENERATOR-001..010).
+/// Generate-QR feature service.
 /// </summary>
 public interface IQrGeneratorService
 {

@@ -4,7 +4,7 @@ using BarcodeReader.Core;
 namespace BarcodeReader.Application.Services;
 
 /// <summary>
-/// Classifies a decoded payload into a <see cref="ScanResult"/> (FR-SCAN-009)
+/// Classifies a decoded payload into a <see cref="ScanResult"/>
 /// without itself calling any decoding library — an adapter has already picked a
 /// <see cref="BarcodeFormat"/> and a raw payload.
 /// </summary>

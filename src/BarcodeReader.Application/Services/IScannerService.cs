@@ -8,8 +8,7 @@ using BarcodeReader.Core;
 namespace BarcodeReader.Application.Services;
 
 /// <summary>
-/// Scanner feature facade (FR-SCAN-001, FR-SCAN-002, FR-SCAN-003, FR-SCAN-004,
-/// FR-SCAN-005, FR-SCAN-006, FR-SCAN-007, FR-SCAN-008, FR-SCAN-009, FR-SCAN-010)
+/// Scanner feature facade
 /// — platform-neutral, independent of any one scanner control.
 /// </summary>
 public interface IScannerService
@@ -29,24 +28,23 @@ public interface IScannerService
     double Zoom { get; }
 
     /// <summary>
-    /// Raised for each successfully decoded-and-classified scan
-    /// (FR-SCAN-008).
+    /// Raised for each successfully decoded-and-classified scan.
     /// </summary>
     event EventHandler<ScanResult>? ScanDecoded;
 
     /// <summary>
-    /// Raised for each captured camera frame (FR-SCAN-006) — the UI adapter
+    /// Raised for each captured camera frame — the UI adapter
     /// consumes this to render the live preview; this service itself owns no UI.
     /// </summary>
     event EventHandler<CapturedFrame>? PreviewFrameAvailable;
 
     /// <summary>
-    /// Raised when a live-capture/decode failure occurs (FR-SCAN-010).
+    /// Raised when a live-capture/decode failure occurs.
     /// </summary>
     event EventHandler<Exception>? ScanError;
 
     /// <summary>
-    /// Starts a live preview/capture session (FR-SCAN-001).
+    /// Starts a live preview/capture session.
     /// </summary>
     Task StartAsync(CancellationToken cancellationToken = default);
 
