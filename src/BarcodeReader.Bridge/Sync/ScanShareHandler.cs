@@ -98,7 +98,7 @@ public sealed class ScanShareHandler : IDisposable
                     MessageId = messageId,
                     RequestId = messageId,
                     ProtocolVersion = "1.0",
-                    MessageType = "scan.result",
+                    MessageType = BridgeMessageType.ScanResult,
                     SenderDeviceId = identity.DeviceId,
                     ReceiverDeviceId = targetDeviceId,
                     TimestampUtc = DateTime.UtcNow,
@@ -151,18 +151,18 @@ public sealed class ScanShareHandler : IDisposable
     {
         switch (message.MessageType)
         {
-            case "scan.result":
+            case BridgeMessageType.ScanResult:
                 // Inbound handlers are started without awaiting, so several messages can be
                 // processed at the same time and exceptions they throw are not observed here.
                 _ = HandleInboundScanResultAsync(message);
                 break;
-            case "scan.result.ack":
+            case BridgeMessageType.ScanResultAck:
                 HandleAck(message);
                 break;
-            case "favorite.add":
+            case BridgeMessageType.FavoriteAdd:
                 _ = HandleFavoriteChangeAsync(message, true);
                 break;
-            case "favorite.remove":
+            case BridgeMessageType.FavoriteRemove:
                 _ = HandleFavoriteChangeAsync(message, false);
                 break;
         }
@@ -225,7 +225,7 @@ public sealed class ScanShareHandler : IDisposable
             MessageId = Guid.NewGuid(),
             RequestId = message.RequestId ?? message.MessageId,
             ProtocolVersion = "1.0",
-            MessageType = "scan.result.ack",
+            MessageType = BridgeMessageType.ScanResultAck,
             SenderDeviceId = identity.DeviceId,
             ReceiverDeviceId = message.SenderDeviceId,
             TimestampUtc = DateTime.UtcNow,

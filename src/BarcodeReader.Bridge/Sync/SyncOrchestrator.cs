@@ -122,7 +122,7 @@ public sealed class SyncOrchestrator : IDisposable
                 MessageId = requestId,
                 RequestId = requestId,
                 ProtocolVersion = "1.0",
-                MessageType = "sync.request",
+                MessageType = BridgeMessageType.SyncRequest,
                 SenderDeviceId = identity.DeviceId,
                 ReceiverDeviceId = targetDeviceId,
                 TimestampUtc = DateTime.UtcNow,
@@ -148,7 +148,7 @@ public sealed class SyncOrchestrator : IDisposable
                 MessageId = Guid.NewGuid(),
                 RequestId = requestId,
                 ProtocolVersion = "1.0",
-                MessageType = "sync.ack",
+                MessageType = BridgeMessageType.SyncAck,
                 SenderDeviceId = identity.DeviceId,
                 ReceiverDeviceId = targetDeviceId,
                 TimestampUtc = DateTime.UtcNow,
@@ -217,15 +217,15 @@ public sealed class SyncOrchestrator : IDisposable
     {
         switch (message.MessageType)
         {
-            case "sync.request":
+            case BridgeMessageType.SyncRequest:
                 // Fire-and-forget so the receive callback is not blocked while the whole stream is
                 // sent; exceptions in the handler are not observed.
                 _ = HandleSyncRequestAsync(message);
                 break;
-            case "sync.response":
+            case BridgeMessageType.SyncResponse:
                 HandleSyncResponse(message);
                 break;
-            case "sync.item":
+            case BridgeMessageType.SyncItem:
                 // Not awaited here, so items may be applied concurrently and in any order; the
                 // requester awaits them all once sync.complete arrives.
                 if (TryGetSession(message, out var session))
@@ -233,7 +233,7 @@ public sealed class SyncOrchestrator : IDisposable
                     session.ItemApplies.Enqueue(HandleSyncItemAsync(message));
                 }
                 break;
-            case "sync.complete":
+            case BridgeMessageType.SyncComplete:
                 HandleSyncComplete(message);
                 break;
         }
@@ -341,7 +341,7 @@ public sealed class SyncOrchestrator : IDisposable
             MessageId = Guid.NewGuid(),
             RequestId = requestId,
             ProtocolVersion = "1.0",
-            MessageType = "sync.response",
+            MessageType = BridgeMessageType.SyncResponse,
             SenderDeviceId = identity.DeviceId,
             ReceiverDeviceId = message.SenderDeviceId,
             TimestampUtc = DateTime.UtcNow,
@@ -357,7 +357,7 @@ public sealed class SyncOrchestrator : IDisposable
                 MessageId = Guid.NewGuid(),
                 RequestId = requestId,
                 ProtocolVersion = "1.0",
-                MessageType = "sync.item",
+                MessageType = BridgeMessageType.SyncItem,
                 SenderDeviceId = identity.DeviceId,
                 ReceiverDeviceId = message.SenderDeviceId,
                 TimestampUtc = DateTime.UtcNow,
@@ -372,7 +372,7 @@ public sealed class SyncOrchestrator : IDisposable
                 MessageId = Guid.NewGuid(),
                 RequestId = requestId,
                 ProtocolVersion = "1.0",
-                MessageType = "sync.item",
+                MessageType = BridgeMessageType.SyncItem,
                 SenderDeviceId = identity.DeviceId,
                 ReceiverDeviceId = message.SenderDeviceId,
                 TimestampUtc = DateTime.UtcNow,
@@ -385,7 +385,7 @@ public sealed class SyncOrchestrator : IDisposable
             MessageId = Guid.NewGuid(),
             RequestId = requestId,
             ProtocolVersion = "1.0",
-            MessageType = "sync.complete",
+            MessageType = BridgeMessageType.SyncComplete,
             SenderDeviceId = identity.DeviceId,
             ReceiverDeviceId = message.SenderDeviceId,
             TimestampUtc = DateTime.UtcNow,

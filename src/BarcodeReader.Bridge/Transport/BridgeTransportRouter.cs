@@ -63,7 +63,7 @@ public sealed class BridgeTransportRouter : ITransport
             return transport.SendAsync(message, cancellationToken);
 
         throw new InvalidOperationException(
-            $"TRANSPORT_UNAVAILABLE: no connected transport for receiver '{message.ReceiverDeviceId}'.");
+            $"{BridgeErrorCode.TransportUnavailable}: no connected transport for receiver '{message.ReceiverDeviceId}'.");
     }
 
     public Task StartDiscoveryAsync(CancellationToken cancellationToken = default) =>
