@@ -68,7 +68,7 @@ public sealed partial class ConnectedDevicesViewModel : ObservableObject, System
         // The event may fire off the UI thread; marshal so the bound IncomingRequest changes on
         // the dispatcher. Nothing happens if no WPF application is running.
         System.Windows.Application.Current?.Dispatcher.BeginInvoke(
-            new System.Func<IncomingPairingRequest>(() => this.IncomingRequest = request));
+            new System.Action(() => this.IncomingRequest = request));
     }
 
     [RelayCommand]

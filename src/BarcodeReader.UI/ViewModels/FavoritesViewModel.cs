@@ -10,7 +10,7 @@ public sealed class FavoritesViewModel : HistoryListViewModelBase
     }
 
     /// <summary>
-    /// Blank or whitespace search text becomes null, which presumably means no text filter; results
+    /// Blank or whitespace search text becomes null, which means no text filter; results
     /// are always favourites only, newest first.
     /// </summary>
     protected override HistoryQuery BuildQuery() => new()

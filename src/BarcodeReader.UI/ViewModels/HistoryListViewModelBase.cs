@@ -47,7 +47,7 @@ public abstract partial class HistoryListViewModelBase : CommunityToolkit.Mvvm.C
     // search text changes re-query automatically
     partial void OnSearchTextChanged(string value) => _ = RefreshAsync();
 
-    // any selection change drives the shared detail pane so search/history never
+    // any selection change drives the shared detail pane so history/favorites never
     // have to wire that up separately
     partial void OnSelectedScanChanged(ScanResult? value)
     {

@@ -7,8 +7,8 @@ using CommunityToolkit.Mvvm.Input;
 namespace BarcodeReader.UI.ViewModels;
 
 /// <summary>
-/// Shared detail pane for a single scan result; reused by both <see cref="SearchViewModel"/>
-/// and <see cref="HistoryViewModel"/>.
+/// Shared detail pane for a single scan result; reused by <see cref="ScanViewModel"/>,
+/// <see cref="HistoryViewModel"/> and <see cref="FavoritesViewModel"/>.
 /// </summary>
 public sealed partial class ScanResultDetailViewModel : ObservableObject
 {
