@@ -8,8 +8,7 @@ using BarcodeReader.Core;
 namespace BarcodeReader.Application.Services;
 
 /// <summary>
-/// Scanner feature facade
-/// — platform-neutral, independent of any one scanner control.
+/// Scanner feature facade — platform-neutral, independent of any one scanner control.
 /// </summary>
 public interface IScannerService
 {
